@@ -1,0 +1,129 @@
+using System;
+using System.Collections;
+using System.IO;
+
+namespace n5coredll
+{
+	/// <summary>
+	/// 读取util.properties属性设置。
+	/// </summary>
+	internal class N5PropertyOper:Hashtable
+	{
+		private String fileName = "";
+		private ArrayList list = new ArrayList();
+
+		public ArrayList List{
+			get{
+				return list;
+			}
+			set{
+				list = value;
+			}
+		}
+
+		public N5PropertyOper(String fileName)
+		{
+			this.fileName = fileName;
+			Load(fileName);
+		}
+
+		/// <summary>
+		/// Records each key in the list as well, so Keys returns them in insertion order instead of
+		/// hash order.
+		/// </summary>
+		public override void Add(object key, object value){
+			base.Add(key,value);
+			list.Add(key);
+		}
+
+		/// <summary>
+		/// Returns the ordered key list. The base collection is not returned, so callers see keys
+		/// in file order.
+		/// </summary>
+		public override System.Collections.ICollection Keys{
+			get{
+				return list;
+			}
+		}
+
+		/// <summary>
+		/// Reads the settings file line by line into this table, keeping the order in which keys
+		/// were first added.
+		/// </summary>
+		private void Load(String filePath){
+			char[] bytesArr = new char[1024];
+			int limit;
+			int keyLen;
+			int valueStart;
+			char c;
+			String rtnStr = String.Empty;
+			bool hasSep;
+
+			// The reader is disposed in the finally block even when a line fails to parse.
+			StreamReader reader = new StreamReader(filePath);
+			bool precedingbackslash;
+
+			try {
+				while (reader.Peek()>=0) {
+					rtnStr = reader.ReadLine();
+
+					limit = rtnStr.Length;
+					keyLen = 0;
+					valueStart = limit;
+					hasSep = false;
+
+					precedingbackslash = false;
+					// A line starting with '#' is consumed whole as its key, so comment lines are
+					// kept as entries with an empty value.
+					if(rtnStr.StartsWith("#"))keyLen = rtnStr.Length;
+					while (keyLen < limit) {
+						c = rtnStr[keyLen];
+						//need check if escaped.
+						if ((c == '=' ||  c == ':') && !precedingbackslash) {
+							valueStart = keyLen + 1;
+							hasSep = true;
+							break;
+						} else if ((c == ' ' || c == '\t' ||  c == '\f') && !precedingbackslash) {
+							valueStart = keyLen + 1;
+							break;
+						}
+						if (c == '\\') {
+							precedingbackslash = !precedingbackslash;
+						} else {
+							precedingbackslash = false;
+						}
+						keyLen++;
+					}
+					// Skips whitespace before the value and at most one '=' or ':'. This lets "key
+					// = value" and "key value" both parse to the same key and value.
+					while (valueStart < limit) {
+						c = rtnStr[valueStart];
+                        if (c != ' ' && c != '\t' &&  c != '\f') {
+							if (!hasSep && (c == '=' ||  c == ':')) {
+								hasSep = true;
+							} else {
+								break;
+							}
+						}
+						valueStart++;
+					}
+
+					String key = rtnStr.Substring(0, keyLen);
+					String value = rtnStr.Substring(valueStart, (limit - valueStart));
+					// Blank lines get the key "#". Repeated comment or blank keys get one more '#'
+					// each, because Hashtable.Add throws on a duplicate key.
+					if(key=="")key+="#";
+					while(key.StartsWith("#") && Contains(key)){
+						key+="#";
+					}
+					// A repeated key that does not start with '#' reaches Add again, and
+					// Hashtable.Add throws ArgumentException.
+					Add(key,value);
+				}
+			}
+			finally {
+				reader.Dispose();
+			} 
+		}
+	}
+}
