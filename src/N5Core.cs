@@ -279,13 +279,13 @@ namespace n5coredll
                return RequestResult.createRespErrJson("SALE_RESP", ERR_STATUS_BUSY);
            else 
            {
+               // decimal.Parse throws on a null or non-numeric amount. This happens before ifBusy
+               // is set, so the exception leaves the busy flag clear.
+               decimal txnAmt = decimal.Parse(dtxnAmt);
+               decimal tipAmt = decimal.Parse(dtipAmt);
                ifBusy = true;
 
                SaleResult result = null;
-               // decimal.Parse throws on a null or non-numeric amount. This happens after ifBusy
-               // was set, so the exception leaves the busy flag set.
-               decimal txnAmt = decimal.Parse(dtxnAmt);
-               decimal tipAmt = decimal.Parse(dtipAmt);
                // CompareTo(0) < 1 rejects zero and negative amounts. The tip may be zero but not
                // negative.
                if (txnAmt.CompareTo(decimal.Parse("0")) < 1
@@ -812,12 +812,12 @@ namespace n5coredll
                 return RequestResult.createRespErrJson("REFUND_RESP", ERR_STATUS_BUSY);
            else
            {
+               // decimal.Parse throws on bad input before ifBusy is set, the same as in the sale
+               // flow.
+               decimal txnAmt = decimal.Parse(dtxnAmt);
                ifBusy = true;
 
                RefundResult result;
-               // decimal.Parse throws on bad input after ifBusy was set, the same as in the sale
-               // flow.
-               decimal txnAmt = decimal.Parse(dtxnAmt);
 
                // Zero and negative refund amounts are rejected. There is no tip.
                if (txnAmt.CompareTo(decimal.Parse("0")) < 1)
