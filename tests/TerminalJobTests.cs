@@ -178,12 +178,12 @@ public class TerminalJobTests
     }
 
     [Fact]
-    public void RequestWhileAnotherHoldsThePortIsBusy()
+    public async Task RequestWhileAnotherHoldsThePortIsBusy()
     {
         Task<string> running = Task.Run(() => core.requestSale(newId(), "1.00", "0", "CC", "", ""));
         Thread.Sleep(100);
         Assert.Equal("98", status(core.sendLinkTestRequest("")));
-        Assert.Equal("00", status(running.Result));
+        Assert.Equal("00", status(await running));
     }
 
     [Fact]
