@@ -357,9 +357,10 @@ namespace n5coredll {
 			// The TENDER field is left out entirely when tender is null or empty, rather than sent
 			// as an empty string.
 			if (tender == null || tender.Equals(string.Empty))
-				jsonMsg = "{\"EVENT_NAME\":\"INSTL\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + jsonEscape(thisTxnId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString() + "}";
+				jsonMsg = "{\"EVENT_NAME\":\"INSTL\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + jsonEscape(thisTxnId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 			else
-				jsonMsg = "{\"EVENT_NAME\":\"INSTL\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TENDER\":\"" + jsonEscape(tender) + "\",\"TXN_ID\":\"" + jsonEscape(thisTxnId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString() + "}";
+				jsonMsg = "{\"EVENT_NAME\":\"INSTL\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TENDER\":\"" + jsonEscape(tender) + "\",\"TXN_ID\":\"" + jsonEscape(thisTxnId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
+			curTxnId = thisTxnId;
 			return jsonMsg;
 		}
 
@@ -430,15 +431,15 @@ namespace n5coredll {
 			// string.
 			jsonMsg = jsonMsg.Substring(0, jsonlen - 1); //去掉 {}
 			jsonMsg = jsonMsg.Substring(1, jsonlen - 2); 
-			// Pairs are split on every comma and the key from the value on the first colon. Nested
-			// or quoted commas and colons are not treated specially.
-			String[] jsonParArr = jsonMsg.Split(new char[]{','});
+			// Pairs are split on the commas outside quoted strings and the key from the value on the
+			// first colon. Nested objects are not treated specially.
+			String[] jsonParArr = ObjectUtil.splitJsonPairs(jsonMsg);
 			String[] fieldArr = null;
 			String key = null;
 			String value = null;
 			InstllResult retMsg = new InstllResult();
 			for (int i = 0; i < jsonParArr.Length; i++) {
-				fieldArr = jsonParArr[i].Split(new char[]{':'});
+				fieldArr = jsonParArr[i].Split(new char[]{':'}, 2);
 				// Quotes become spaces and are trimmed away, so "\"MID\"" and MID compare equal.
 				key = fieldArr[0].Replace('"', ' ').Trim();
 				value = fieldArr[1].Replace('"',' ').Trim();
@@ -452,11 +453,11 @@ namespace n5coredll {
 				if (TXN_AMT.Equals(key)) {
 					// An empty amount is stored as 0.00 instead of failing the parse.
 					if(value==null || "".Equals(value)){
-						retMsg.setTxnAmt(decimal.Parse("0.00",System.Globalization.NumberStyles.AllowDecimalPoint));
+						retMsg.setTxnAmt(decimal.Parse("0.00",System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture));
 					}else{
-						// decimal.Parse uses the current culture, so the decimal separator must
-						// match it.
-						retMsg.setTxnAmt(decimal.Parse(value));
+						// decimal.Parse uses the invariant culture, so the decimal separator is a
+						// dot.
+						retMsg.setTxnAmt(decimal.Parse(value,System.Globalization.CultureInfo.InvariantCulture));
 					}
 				}
 				if (PAYMENT_TYPE.Equals(key)) {

@@ -280,9 +280,10 @@ namespace n5coredll
            else 
            {
                // decimal.Parse throws on a null or non-numeric amount. This happens before ifBusy
-               // is set, so the exception leaves the busy flag clear.
-               decimal txnAmt = decimal.Parse(dtxnAmt);
-               decimal tipAmt = decimal.Parse(dtipAmt);
+               // is set, so the exception leaves the busy flag clear. Amounts are read with a dot
+               // as the decimal point, whatever the current culture.
+               decimal txnAmt = decimal.Parse(dtxnAmt, System.Globalization.CultureInfo.InvariantCulture);
+               decimal tipAmt = decimal.Parse(dtipAmt, System.Globalization.CultureInfo.InvariantCulture);
                ifBusy = true;
 
                SaleResult result = null;
@@ -409,7 +410,7 @@ namespace n5coredll
                             if (currResultJsonStr != null && !"".Equals(currResultJsonStr))
                             {
                                 //add for 2.4.1
-                                if (currResultJsonStr.StartsWith("SALE"))
+                                if (currResultJsonStr.Contains("\"SALE_RESP\""))
                                 {
                                     closeSerialPort();
                                 }
@@ -489,7 +490,7 @@ namespace n5coredll
                                     // It is reported as a failed sale (status 10) built from the
                                     // request values, not from the terminal's reply.
                                     string retrievalRes = "{\"EVENT_NAME\":\"SALE_RESP\",\"STATUS\":\"10\",\"TXN_ID\":\""
-                                    +dtxnId+"\",\"TXN_AMT\":"+txnAmt+",\"QRC_VALUE\":\""+qrcValue+"\"}";
+                                    +RefundResult.jsonEscape(dtxnId)+"\",\"TXN_AMT\":"+txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture)+",\"QRC_VALUE\":\""+RefundResult.jsonEscape(qrcValue)+"\"}";
 
                                     ifBusy = false;
                                     closeSerialPort();
@@ -550,7 +551,7 @@ namespace n5coredll
                     // This gives the same failed-sale response as when a retrieval inside the loop
                     // finds no transaction.
                     string retrievalRes = "{\"EVENT_NAME\":\"SALE_RESP\",\"STATUS\":\"10\",\"TXN_ID\":\""
-                    + dtxnId + "\",\"TXN_AMT\":" + txnAmt + ",\"QRC_VALUE\":\"" + qrcValue + "\"}";
+                    + RefundResult.jsonEscape(dtxnId) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"QRC_VALUE\":\"" + RefundResult.jsonEscape(qrcValue) + "\"}";
 
                     ifBusy = false;
                     closeSerialPort();
@@ -688,7 +689,7 @@ namespace n5coredll
                             if (currResultJsonStr != null && !"".Equals(currResultJsonStr))
                             {
                                 //add for 2.4.1
-                                if (currResultJsonStr.StartsWith("VOID"))
+                                if (currResultJsonStr.Contains("\"VOID_RESP\""))
                                     closeSerialPort();
 
                                 ifBusy = false;
@@ -762,7 +763,7 @@ namespace n5coredll
                                     // Unlike sale and refund, "no transaction" on a void is passed
                                     // through as status 13, not mapped to 10.
                                     string retrievalRes="{\"EVENT_NAME\":\"VOID_RESP\",\"STATUS\":\""
-                                    + STATUS_NO_TXN+"\",\"TXN_ID\":\""+originalEcrRefTxnId+"\"}";
+                                    + STATUS_NO_TXN+"\",\"TXN_ID\":\""+RefundResult.jsonEscape(originalEcrRefTxnId)+"\"}";
                                     ifBusy = false;
                                     closeSerialPort();
                                     return retrievalRes;
@@ -814,7 +815,7 @@ namespace n5coredll
            {
                // decimal.Parse throws on bad input before ifBusy is set, the same as in the sale
                // flow.
-               decimal txnAmt = decimal.Parse(dtxnAmt);
+               decimal txnAmt = decimal.Parse(dtxnAmt, System.Globalization.CultureInfo.InvariantCulture);
                ifBusy = true;
 
                RefundResult result;
@@ -909,7 +910,7 @@ namespace n5coredll
                             if (currResultJsonStr != null && !"".Equals(currResultJsonStr))
                             {
                                 //add for 2.4.1
-                                if (currResultJsonStr.StartsWith("REFUND"))
+                                if (currResultJsonStr.Contains("\"REFUND_RESP\""))
                                     closeSerialPort();
 
                                 ifBusy = false;
@@ -980,8 +981,8 @@ namespace n5coredll
                                 {
                                     // A refund the terminal has no record of is reported as failed
                                     // (10), built from the request values.
-                                    string retrievalRes="{\"EVENT_NAME\":\"REFUND_RESP\",\"STATUS\":\"10\",\"TXN_ID\":\""+dtxnId+"\",\"TXN_AMT\":"+txnAmt+",\"QRC_VALUE\":\""
-                                    +qrcValue+"\"}";
+                                    string retrievalRes="{\"EVENT_NAME\":\"REFUND_RESP\",\"STATUS\":\"10\",\"TXN_ID\":\""+RefundResult.jsonEscape(dtxnId)+"\",\"TXN_AMT\":"+txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture)+",\"QRC_VALUE\":\""
+                                    +RefundResult.jsonEscape(qrcValue)+"\"}";
                                     ifBusy = false;
                                     closeSerialPort();
                                     return retrievalRes;
@@ -1517,8 +1518,7 @@ namespace n5coredll
         }
 
         /// <summary>
-        /// Public retrieval entry point. It respects ifBusy but never sets it, so another request
-        /// can start while this one waits.
+        /// Public retrieval entry point. It holds ifBusy while it waits, like the other requests.
         /// </summary>
         public string requestRetrieval(string txnId, string timeout)
         {
@@ -1545,6 +1545,7 @@ namespace n5coredll
             if (ifBusy)
                 return RequestResult.createRespErrJson("RETRIEVAL_RESP", ERR_STATUS_BUSY);
             else {
+                ifBusy = true;
                 RetrievalResult result = null;
                 // Whitespace-only ids are rejected before the port is opened.
                 if (txnId == null
@@ -1552,6 +1553,7 @@ namespace n5coredll
                 {
                     Console.WriteLine("parameter error");
                     closeSerialPort();
+                    ifBusy = false;
                     return RequestResult.createRespErrJson("RETRIEVAL_RESP", ERR_STATUS_PARAM);
                 }
 
@@ -1577,6 +1579,7 @@ namespace n5coredll
 
                         Console.WriteLine("reqRetrievalStr is null. ");
                         closeSerialPort();
+                        ifBusy = false;
                         return RequestResult.createRespErrJson("RETRIEVAL_RESP", ERR_STATUS_PARAM);
                     }
                     currReqByteArr = packReqMsg(reqRetrievalStr);
@@ -1585,6 +1588,7 @@ namespace n5coredll
                     {
                         Console.WriteLine("currReqByteArr is null. ");
                         closeSerialPort();
+                        ifBusy = false;
                         return RequestResult.createRespErrJson("RETRIEVAL_RESP", ERR_STATUS_PARAM);
                     }
 
@@ -1597,6 +1601,7 @@ namespace n5coredll
                 {
                     Console.WriteLine("serialPort no open. ");
                     closeSerialPort();
+                    ifBusy = false;
                     return RequestResult.createRespErrJson("RETRIEVAL_RESP", ERR_STATUS_OPENCOM);
                 }
 
@@ -1630,9 +1635,10 @@ namespace n5coredll
                     }
                 }
 
-                // The timeout path closes the port and leaves ifBusy as it was.
+                // The timeout path closes the port and clears ifBusy.
                 Console.WriteLine("Timeout return : " + DateTime.Now.ToString());
                 closeSerialPort();
+                ifBusy = false;
                 return RequestResult.createRespErrJson("RETRIEVAL_RESP", ERR_STATUS_TIMEOUT);
             }
         }
@@ -1721,10 +1727,8 @@ namespace n5coredll
                         {
                             if (currResultJsonStr != null && !"".Equals(currResultJsonStr))
                             {
-                                // A successful reply clears ifBusy while the outer sale, void or
-                                // refund is still running, until that caller sets it again on its
-                                // own return path.
-                                ifBusy = false;
+                                // ifBusy stays set: the outer sale, void or refund clears it on
+                                // its own return path.
                                 return currResultJsonStr;
                             }
                         }

@@ -116,9 +116,10 @@ namespace n5coredll
 					while(key.StartsWith("#") && Contains(key)){
 						key+="#";
 					}
-					// A repeated key that does not start with '#' reaches Add again, and
-					// Hashtable.Add throws ArgumentException.
-					Add(key,value);
+					// A repeated key that does not start with '#' keeps its first place in the
+					// list and takes the later value.
+					if(Contains(key))this[key]=value;
+					else Add(key,value);
 				}
 			}
 			finally {

@@ -249,6 +249,29 @@ namespace n5coredll {
 			}
 		}
 
+		/// <summary>
+		/// Splits the text inside a flat JSON object's braces at the commas outside quoted strings,
+		/// keeping only the pieces that hold a colon, so "{}" and a trailing comma give no pair.
+		/// </summary>
+		public static string[] splitJsonPairs(string jsonBody) {
+			System.Collections.Generic.List<string> pairs = new System.Collections.Generic.List<string>();
+			bool inString = false;
+			int start = 0;
+			for (int i = 0; i <= jsonBody.Length; i++) {
+				if (i == jsonBody.Length || (jsonBody[i] == ',' && !inString)) {
+					string pair = jsonBody.Substring(start, i - start);
+					if (pair.Contains(":"))
+						pairs.Add(pair);
+					start = i + 1;
+				} else if (jsonBody[i] == '\\' && inString) {
+					i++;
+				} else if (jsonBody[i] == '"') {
+					inString = !inString;
+				}
+			}
+			return pairs.ToArray();
+		}
+
 		/**
 		 * 字符串转成BCD
 		 * 

@@ -426,15 +426,15 @@ namespace n5coredll
 				return null;
 			}
 			// The generated id holds only digits, so it is inserted without escaping. The amount
-			// is unquoted.
-			String jsonMsg = "{\"EVENT_NAME\":\"REFUND\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnIdSb + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt + "}";
+			// is unquoted and written with the invariant culture.
+			String jsonMsg = "{\"EVENT_NAME\":\"REFUND\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnIdSb + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 			// Stored only after the message is built, so a failed call leaves the previous id in
 			// place.
 			curTxnId = txnIdSb;
 			return jsonMsg;
 		}
 
-		private static String jsonEscape(String s) {
+		internal static String jsonEscape(String s) {
 			if (s == null) return s;
 			StringBuilder sb = new StringBuilder(s.Length);
 			foreach (char ch in s) {
@@ -455,7 +455,7 @@ namespace n5coredll
         /// </summary>
         public static String toJsonForRefund(string txnIId, decimal txnAmt, PaymentApp appId, string qrcValue)
         {
-            String jsonMsg = "{\"EVENT_NAME\":\"REFUND\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + jsonEscape(txnIId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt + "}";            
+            String jsonMsg = "{\"EVENT_NAME\":\"REFUND\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + jsonEscape(txnIId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";            
             return jsonMsg;
         }
 
@@ -470,7 +470,7 @@ namespace n5coredll
         {
             // Like the overload above but also sends the original TXN_DATE and HOST_REF. A null
             // date or reference is concatenated as an empty string.
-            String jsonMsg = "{\"EVENT_NAME\":\"REFUND\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + jsonEscape(txnIId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt + ",\"TXN_DATE\":\"" + jsonEscape(txnDate) + "\",\"HOST_REF\":\"" + jsonEscape(hostRefNo) + "\"}";
+            String jsonMsg = "{\"EVENT_NAME\":\"REFUND\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + jsonEscape(txnIId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"TXN_DATE\":\"" + jsonEscape(txnDate) + "\",\"HOST_REF\":\"" + jsonEscape(hostRefNo) + "\"}";
             return jsonMsg;
         }
 
@@ -528,15 +528,15 @@ namespace n5coredll
 			// is removed.
 			jsonMsg = jsonMsg.Substring(0, jsonlen - 1); //去掉 {}
 			jsonMsg = jsonMsg.Substring(1, jsonlen - 2); 
-			// The split is done on every comma and each pair on its colons, with only the first
-			// two parts used.
-			String[] jsonParArr = jsonMsg.Split(new char[]{','});
+			// The split is done on the commas outside quoted strings, and each pair on its first
+			// colon.
+			String[] jsonParArr = ObjectUtil.splitJsonPairs(jsonMsg);
 			String[] fieldArr = null;
 			String key = null;
 			String value = null;
 			RefundResult retMsg = new RefundResult();
 			for (int i = 0; i < jsonParArr.Length; i++) {
-				fieldArr = jsonParArr[i].Split(new char[]{':'});
+				fieldArr = jsonParArr[i].Split(new char[]{':'}, 2);
 				// Quotes are replaced by spaces and trimmed, so quoted and bare keys match alike.
 				key = fieldArr[0].Replace('"', ' ').Trim();
 				value = fieldArr[1].Replace('"', ' ').Trim();
@@ -550,10 +550,10 @@ namespace n5coredll
 				if (TXN_AMT.Equals(key)) {
 					// A missing amount value becomes 0.00.
 					if(value==null || "".Equals(value)){
-						retMsg.setTxnAmt(decimal.Parse("0.00",System.Globalization.NumberStyles.AllowDecimalPoint));
+						retMsg.setTxnAmt(decimal.Parse("0.00",System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture));
 					}else{
-						// Parsed with the current culture's number format.
-						retMsg.setTxnAmt(decimal.Parse(value));
+						// Parsed with the invariant culture's number format.
+						retMsg.setTxnAmt(decimal.Parse(value,System.Globalization.CultureInfo.InvariantCulture));
 					}
 				}
 				if (PAYMENT_TYPE.Equals(key)) {

@@ -217,10 +217,10 @@ namespace n5coredll{
         ///////        
         public static string toJsonForAddPoint(string inputTxnId, decimal txnAmt)
         {
-            // The amount is appended by decimal's own ToString under the current culture and stays
-            // unquoted, so it goes out as a JSON number. Decimal keeps its scale, so 12.50m is
+            // The amount is appended by decimal's own ToString under the invariant culture and
+            // stays unquoted, so it goes out as a JSON number. Decimal keeps its scale, so 12.50m is
             // sent as 12.50, not 12.5.
-            string json = "{\"EVENT_NAME\":\"ADD_POINT\",\"TXN_ID\":\"" + inputTxnId + "\",\"TXN_AMT\":" + txnAmt + "}";
+            string json = "{\"EVENT_NAME\":\"ADD_POINT\",\"TXN_ID\":\"" + inputTxnId + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
             return json;
         }
 
@@ -231,7 +231,7 @@ namespace n5coredll{
         {
             // The amount is unquoted as in the add point command; the payment app id is always
             // "QRC" here, unlike the "CC" used for device info and parameters.
-            string json = "{\"EVENT_NAME\":\"CREATE_ORDER\",\"TXN_ID\":\"" + inputTxnId + "\",\"TXN_AMT\":" + txnAmt + ",\"PAYMENT_TYPE\":\"" + paymentType + "\",\"PAYMENT_APP_ID\":\"QRC\"}";
+            string json = "{\"EVENT_NAME\":\"CREATE_ORDER\",\"TXN_ID\":\"" + inputTxnId + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"PAYMENT_TYPE\":\"" + paymentType + "\",\"PAYMENT_APP_ID\":\"QRC\"}";
             return json;
         }
 
@@ -294,8 +294,8 @@ namespace n5coredll{
             // Taken together, these two calls strip one character from each end;
             // "{\"STATUS\":\"OK\"}" becomes "\"STATUS\":\"OK\"".
             jsonMsg = jsonMsg.Substring(1, length - 2);
-            // break up key:value by comma
-            string[] jsonMsgArry = jsonMsg.Split(',');
+            // break up key:value by the commas outside quoted strings
+            string[] jsonMsgArry = ObjectUtil.splitJsonPairs(jsonMsg);
             // break up key:value by colon
             string[] jsonMsgChunk = null;
             string key = null, val = null;
@@ -303,12 +303,10 @@ namespace n5coredll{
             RequestResult reqResult = new RequestResult();
             for (int i = 0; i < jsonMsgArry.Length; i++)
             {
-                // Splitting on every comma and then every colon reads only flat objects; only the
-                // text before the first colon is the key and only the text between the first and
-                // second colon is the value. A chunk with no colon, such as the empty inner text
-                // of "{}", has no second element and the next line throws
-                // IndexOutOfRangeException.
-                jsonMsgChunk = jsonMsgArry[i].Split(':');
+                // Splitting on those commas and then the first colon reads only flat objects; the
+                // text before the first colon is the key and the rest is the value. A chunk with
+                // no colon, such as the empty inner text of "{}", is not among the pairs.
+                jsonMsgChunk = jsonMsgArry[i].Split(new char[] { ':' }, 2);
                 // Quotes become spaces and Trim removes them at the ends; quotes inside a key or
                 // value turn into inner spaces.
                 key = jsonMsgChunk[0].Replace('\"', ' ').Trim();

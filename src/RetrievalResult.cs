@@ -392,8 +392,8 @@ namespace n5coredll
             // Together with the previous call this strips exactly the outer braces, one character
             // from each end.
             jsonMsg = jsonMsg.Substring(1, length - 2);
-            // break up key:value by comma
-            string[] jsonMsgArry = jsonMsg.Split(',');
+            // break up key:value by the commas outside quoted strings
+            string[] jsonMsgArry = ObjectUtil.splitJsonPairs(jsonMsg);
             // break up key:value by colon
             string[] jsonMsgChunk = null;
             string key = null, val = null;
@@ -401,10 +401,9 @@ namespace n5coredll
             RetrievalResult retResult = new RetrievalResult();
             for (int i = 0; i < jsonMsgArry.Length; i++)
             {
-                // Only flat key:value pairs are read. A value holding a comma or colon is cut at
-                // that character, and a piece with no colon throws IndexOutOfRangeException on the
-                // next line. This covers "{}" and any trailing comma.
-                jsonMsgChunk = jsonMsgArry[i].Split(':');
+                // Only flat key:value pairs are read, split at the first colon. A piece with no
+                // colon, as in "{}" or after a trailing comma, is not among the pairs.
+                jsonMsgChunk = jsonMsgArry[i].Split(new char[] { ':' }, 2);
                 // Surrounding quotes are turned into spaces and trimmed away; unquoted numbers
                 // pass through unchanged.
                 key = jsonMsgChunk[0].Replace('\"', ' ').Trim();
@@ -440,15 +439,14 @@ namespace n5coredll
                     // "\"TXN_AMT\":\"\"", which is read as 0.00.
                     if (null== val || "".Equals(val))
                     {
-                        retResult.setTxnAmt(Decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint));
+                        retResult.setTxnAmt(Decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
                     }
                     else
                     {
                         // AllowDecimalPoint alone permits digits and one decimal point under the
-                        // current culture, with no sign, exponent or thousands separators; "12.50"
-                        // parses, but "-1" or "1,000" throw FormatException, and so does a value
-                        // cut short at a comma.
-                        retResult.setTxnAmt(Decimal.Parse(val, System.Globalization.NumberStyles.AllowDecimalPoint));
+                        // invariant culture, with no sign, exponent or thousands separators;
+                        // "12.50" parses, but "-1" or "1,000" throw FormatException.
+                        retResult.setTxnAmt(Decimal.Parse(val, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
                     }
 
                 }
@@ -458,13 +456,13 @@ namespace n5coredll
                     // contents in C#, so this matches the Equals test used for TXN_AMT.
                     if ( null== val || ""==val)
                     {
-                        retResult.setTipAmt(Decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint));
+                        retResult.setTipAmt(Decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
                     }
                     else
                     {
-                        // Same parse rules as TXN_AMT: no sign, no grouping, current-culture
+                        // Same parse rules as TXN_AMT: no sign, no grouping, invariant-culture
                         // decimal point.
-                        retResult.setTipAmt(Decimal.Parse(val, System.Globalization.NumberStyles.AllowDecimalPoint));
+                        retResult.setTipAmt(Decimal.Parse(val, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
                     }
 
                 }

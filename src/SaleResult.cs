@@ -143,15 +143,15 @@ namespace n5coredll
 		public string Acquirer { get { return acquirer; } }
 		private void setAcquirer(string pAcquirer) { this.acquirer = pAcquirer; }
 		/// <summary>
-		/// Builds the request by string concatenation, with no escaping. A quote or comma inside
-		/// txnId or qrcValue ends up in the message as written.
+		/// Builds the request by string concatenation. A quote or backslash inside txnId or
+		/// qrcValue is escaped.
 		/// </summary>
 		public static string toJsonForSale(string txnId, decimal txnAmt, decimal tipAmt, PaymentApp appId, string qrcValue)
 		{
-			// Decimals are appended with the current culture's ToString. Under a culture using a
-			// comma decimal separator, 12.50 becomes "12,50", which breaks the numeric JSON field.
+			// Decimals are written with the invariant culture, so 12.50 stays "12.50" whatever the
+			// current culture's decimal separator is.
 			string txn = "{\"EVENT_NAME\":\"SALE\",\"PAYMENT_APP_ID\":\""
-				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnId + "\",\"TIPS\":" + tipAmt + ",\"TXN_AMT\":" + txnAmt + ",\"QRC_VALUE\":\""+qrcValue+"\"}";
+				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + RefundResult.jsonEscape(txnId) + "\",\"TIPS\":" + tipAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"QRC_VALUE\":\""+RefundResult.jsonEscape(qrcValue)+"\"}";
 			return txn;
 		}
 		/// <summary>
@@ -160,13 +160,13 @@ namespace n5coredll
 		public static string toJsonForSale(string txnId, decimal txnAmt, decimal tipAmt, PaymentApp appId, string qrcValue, string pan, string expDate)
 		{
 			string txn = "{\"EVENT_NAME\":\"SALE\",\"PAYMENT_APP_ID\":\""
-				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnId + "\",\"TIPS\":" + tipAmt + ",\"TXN_AMT\":" + txnAmt + ",\"PAN\":\"" + pan + "\",\"EXPIRY_DATE\":\"" + expDate + "\",\"QRC_VALUE\":\"" + qrcValue + "\"}";
+				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + RefundResult.jsonEscape(txnId) + "\",\"TIPS\":" + tipAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"PAN\":\"" + RefundResult.jsonEscape(pan) + "\",\"EXPIRY_DATE\":\"" + RefundResult.jsonEscape(expDate) + "\",\"QRC_VALUE\":\"" + RefundResult.jsonEscape(qrcValue) + "\"}";
 			return txn;
 		}
 		public static string toJsonForPreauth(string txnId, decimal txnAmt, PaymentApp appId, string pan, string expDate)
 		{
 			string txn = "{\"EVENT_NAME\":\"PREAUTH\",\"PAYMENT_APP_ID\":\""
-				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnId + "\",\"TXN_AMT\":" + txnAmt + ",\"PAN\":\"" + pan + "\",\"EXPIRY_DATE\":\"" + expDate + "\"}";
+				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnId + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"PAN\":\"" + pan + "\",\"EXPIRY_DATE\":\"" + expDate + "\"}";
 			return txn;
 		}
 		/// <summary>
@@ -176,7 +176,7 @@ namespace n5coredll
 		public static string toJsonForOffline(string txnId, decimal txnAmt, PaymentApp appId, string authCode, string pan, string expDate)
 		{
 			string txn = "{\"EVENT_NAME\":\"OFFLINE\",\"PAYMENT_APP_ID\":\""
-				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnId + "\",\"TXN_AMT\":" + txnAmt + ",\"AUTH_CODE\":\"" + authCode + "\",\"PAN\":\"" + pan + "\",\"EXPIRY_DATE\":\"" + expDate + "\"}";
+				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnId + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"AUTH_CODE\":\"" + authCode + "\",\"PAN\":\"" + pan + "\",\"EXPIRY_DATE\":\"" + expDate + "\"}";
 			return txn;
 		}
 		/// <summary>
@@ -187,7 +187,7 @@ namespace n5coredll
 		{
 			string txn = "{\"EVENT_NAME\":\"ADJUST\",\"PAYMENT_APP_ID\":\""
 				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnId + "\",\"TOTAL_TXN_AMT\":"
-				+ totalAmt + ",\"TOTAL_FOREIGN_AMT\":" + totalForeignAmt + "}";
+				+ totalAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"TOTAL_FOREIGN_AMT\":" + totalForeignAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 			return txn;
 		}
 		/// <summary>
@@ -252,17 +252,16 @@ namespace n5coredll
 				int jsonStrLen = jsonMsg.Length;
 				jsonMsg = jsonMsg.Substring(0, jsonStrLen - 1);
 				jsonMsg = jsonMsg.Substring(1, jsonStrLen - 2);
-				// Splitting on ',' and ':' means a value containing either character is cut short.
-				// A pair with no ':' throws IndexOutOfRangeException. Nested objects and arrays
-				// are not supported.
-				string[] jsonKeyValueList = jsonMsg.Split(new char[] { ',' });
+				// Pairs are split at the commas outside quoted strings, and each key from its value
+				// at the first ':'. Nested objects and arrays are not supported.
+				string[] jsonKeyValueList = ObjectUtil.splitJsonPairs(jsonMsg);
 				string[] keyValue = null;
 				string key = null;
 				string value = null;
 				SaleResult saleResult = new SaleResult();
 				for (int i = 0; i < jsonKeyValueList.Length; i++)
 				{
-					keyValue = jsonKeyValueList[i].Split(new char[] { ':' });
+					keyValue = jsonKeyValueList[i].Split(new char[] { ':' }, 2);
 					// Quotes are replaced by spaces and then trimmed, so inner quotes also become
 					// spaces.
 					key = keyValue[0].Replace('"', ' ').Trim();
@@ -283,26 +282,26 @@ namespace n5coredll
 						// An empty amount is read as 0.00 instead of throwing.
 						if (value == null || "".Equals(value))
 						{
-							saleResult.setTxnAmt(decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint));
+							saleResult.setTxnAmt(decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
 						}
 						else
 						{
-							// Unlike TIPS, this Parse uses default number styles and the current
-							// culture, so a thousands separator is accepted here but not for tips.
-							saleResult.setTxnAmt(decimal.Parse(value));
+							// Unlike TIPS, this Parse uses default number styles, so a thousands
+							// separator is accepted here but not for tips.
+							saleResult.setTxnAmt(decimal.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
 						}
 					}
 					if (TIPS.Equals(key))
 					{
 						if (value == null || "".Equals(value))
 						{
-							saleResult.setTipAmt(decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint));
+							saleResult.setTipAmt(decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
 						}
 						else
 						{
 							// AllowDecimalPoint rejects a sign, so a negative tip throws
 							// FormatException.
-							saleResult.setTipAmt(decimal.Parse(value, System.Globalization.NumberStyles.AllowDecimalPoint));
+							saleResult.setTipAmt(decimal.Parse(value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
 						}
 					}
 					if (PAYMENT_TYPE.Equals(key))

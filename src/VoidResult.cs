@@ -63,12 +63,12 @@ namespace n5coredll
 			}
 
 			string txn = "{\"EVENT_NAME\":\"VOID\",\"TXN_ID\":\""
-				+ txnId+ "\",\"QRC_VALUE\":\"" + qrcValue + "\",\"PAYMENT_APP_ID\":\"CC\"}";
+				+ RefundResult.jsonEscape(txnId)+ "\",\"QRC_VALUE\":\"" + RefundResult.jsonEscape(qrcValue) + "\",\"PAYMENT_APP_ID\":\"CC\"}";
 			return txn;
 		}
 		/// <summary>
-		/// Uses the same flat split-based parsing as SaleResult. Values containing ',' or ':' are
-		/// truncated, and a pair with no ':' throws.
+		/// Uses the same flat split-based parsing as SaleResult: pairs at the commas outside quoted
+		/// strings, each key from its value at the first ':'.
 		/// </summary>
 		public static VoidResult toVoidResultFromJsonMsg(string jsonMsg)
 		{
@@ -81,14 +81,14 @@ namespace n5coredll
 				int jsonStrLen = jsonMsg.Length;
 				jsonMsg = jsonMsg.Substring(0, jsonStrLen - 1);
 				jsonMsg = jsonMsg.Substring(1, jsonStrLen - 2);
-				string[] jsonKeyValueList = jsonMsg.Split(new char[] { ',' });
+				string[] jsonKeyValueList = ObjectUtil.splitJsonPairs(jsonMsg);
 				string[] keyValue = null;
 				string key = null;
 				string value = null;
 				VoidResult voidResult = new VoidResult();
 				for (int i = 0; i < jsonKeyValueList.Length; i++)
 				{
-					keyValue = jsonKeyValueList[i].Split(new char[] { ':' });
+					keyValue = jsonKeyValueList[i].Split(new char[] { ':' }, 2);
 					key = keyValue[0].Replace('"', ' ').Trim();
 					value = keyValue[1].Replace('"', ' ').Trim();
 

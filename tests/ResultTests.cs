@@ -1,3 +1,4 @@
+using System.Globalization;
 using n5coredll;
 using Xunit;
 
@@ -49,6 +50,47 @@ public class ResultTests
         Assert.Equal("AC1", instl.AuthCode);
     }
 
+    [Fact]
+    public void ParsersKeepCommasAndColonsInsideValuesAndSkipEmptyPieces()
+    {
+        string reply = "{\"STATUS\":\"00\",\"TXN_TIME\":\"12:30:45\",\"HOST_REF\":\"H,1\",}";
+        SaleResult sale = SaleResult.toSaleResultFromJsonMsg(reply);
+        RefundResult refund = RefundResult.toRefundResultFromJsonMsg(reply);
+        VoidResult voided = VoidResult.toVoidResultFromJsonMsg(reply);
+        RetrievalResult retrieval = RetrievalResult.toRetrievalResultFromJsonMsg(reply);
+        InstllResult instl = InstllResult.toInstllResultFromJsonMsg(reply);
+        Assert.Equal(new[] { "12:30:45", "H,1" }, new[] { sale.TxnTime, sale.HostRef });
+        Assert.Equal(new[] { "12:30:45", "H,1" }, new[] { refund.TxnTime, refund.HostRef });
+        Assert.Equal(new[] { "12:30:45", "H,1" }, new[] { voided.TxnTime, voided.HostRef });
+        Assert.Equal(new[] { "12:30:45", "H,1" }, new[] { retrieval.TxnTime, retrieval.HostRef });
+        Assert.Equal(new[] { "12:30:45", "H,1" }, new[] { instl.TxnTime, instl.HostRef });
+        Assert.Equal("00", RequestResult.toReqResultFromJsonMsg(reply).Status);
+
+        Assert.Null(SaleResult.toSaleResultFromJsonMsg("{}").Status);
+        Assert.Null(RefundResult.toRefundResultFromJsonMsg("{}").Status);
+        Assert.Null(VoidResult.toVoidResultFromJsonMsg("{}").Status);
+        Assert.Null(RetrievalResult.toRetrievalResultFromJsonMsg("{}").Status);
+        Assert.Null(InstllResult.toInstllResultFromJsonMsg("{}").Status);
+        Assert.Null(RequestResult.toReqResultFromJsonMsg("{}").Status);
+    }
+
+    [Fact]
+    public void AmountsAreWrittenAndReadWithADotUnderACommaCulture()
+    {
+        CultureInfo saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            ParsersReadTheFieldsOfAReply();
+            EmptyAmountReadsAsZeroAndUnknownPaymentTypeAsNone();
+            BuildersWriteTheRequests();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
+        }
+    }
+
     [Theory]
     [InlineData(null)]
     [InlineData("STATUS:00")]
@@ -98,6 +140,8 @@ public class ResultTests
     [Fact]
     public void BuildersWriteTheRequests()
     {
+        Assert.Equal("{\"EVENT_NAME\":\"SALE\",\"PAYMENT_APP_ID\":\"QRC\",\"TXN_ID\":\"S1\",\"TIPS\":0.50,\"TXN_AMT\":8.25,\"QRC_VALUE\":\"Q\\\"1\"}",
+            SaleResult.toJsonForSale("S1", 8.25m, 0.50m, PaymentApp.QRC, "Q\"1"));
         Assert.Equal("{\"EVENT_NAME\":\"PREAUTH\",\"PAYMENT_APP_ID\":\"CC\",\"TXN_ID\":\"T1\",\"TXN_AMT\":5.00,\"PAN\":\"4111111111111111\",\"EXPIRY_DATE\":\"2612\"}",
             SaleResult.toJsonForPreauth("T1", 5.00m, PaymentApp.CC, "4111111111111111", "2612"));
         Assert.Equal("{\"EVENT_NAME\":\"OFFLINE\",\"PAYMENT_APP_ID\":\"AE\",\"TXN_ID\":\"T2\",\"TXN_AMT\":7.25,\"AUTH_CODE\":\"A1B2C3\",\"PAN\":\"371449635398431\",\"EXPIRY_DATE\":\"2701\"}",

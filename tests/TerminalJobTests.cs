@@ -75,6 +75,29 @@ public class TerminalJobTests
         Assert.Equal(1.00m, result.TipAmt);
         Assert.Equal(PaymentType.VC, result.PaymentType);
         Assert.NotEmpty(result.TraceNo);
+        Assert.Equal("00", SaleResult.toSaleResultFromJsonMsg(core.requestSale(newId(), "2.00", "0", "QRC", "Q\"1", "")).Status);
+    }
+
+    [Fact]
+    public void SaleAndRefundUnderACommaCultureTakeAndReadDottedAmounts()
+    {
+        CultureInfo saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            string id = newId();
+            SaleResult result = SaleResult.toSaleResultFromJsonMsg(core.requestSale(id, "12.50", "1.00", "CC", "", ""));
+            Assert.Equal(12.50m, result.TxnAmt);
+            Assert.Equal(1.00m, result.TipAmt);
+            Assert.Equal(12.50m, RetrievalResult.toRetrievalResultFromJsonMsg(core.requestRetrieval(id, "")).TxnAmt);
+            RefundResult refund = RefundResult.toRefundResultFromJsonMsg(
+                core.requestRefund(null, "2.00", "CC", "", result.TxnDate, result.HostRef, ""));
+            Assert.Equal(2.00m, refund.TxnAmt);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
+        }
     }
 
     [Fact]
