@@ -286,7 +286,6 @@ namespace n5coredll
                decimal tipAmt = decimal.Parse(dtipAmt, System.Globalization.CultureInfo.InvariantCulture);
                ifBusy = true;
 
-               SaleResult result = null;
                // CompareTo(0) < 1 rejects zero and negative amounts. The tip may be zero but not
                // negative.
                if (txnAmt.CompareTo(decimal.Parse("0")) < 1
@@ -368,7 +367,6 @@ namespace n5coredll
                     }
                     Console.WriteLine("currReqByteArr = " + currReqByteArr);
                     Console.WriteLine("currReqByteArr.Length = " + currReqByteArr.Length);
-                    result = null;
 
                     sendReqMsg();
                 }
@@ -818,8 +816,6 @@ namespace n5coredll
                decimal txnAmt = decimal.Parse(dtxnAmt, System.Globalization.CultureInfo.InvariantCulture);
                ifBusy = true;
 
-               RefundResult result;
-
                // Zero and negative refund amounts are rejected. There is no tip.
                if (txnAmt.CompareTo(decimal.Parse("0")) < 1)
                {
@@ -853,9 +849,6 @@ namespace n5coredll
                     if (reqRefundStr == null || "".Equals(reqRefundStr))
                     {
                         Console.WriteLine("reqRefundStr is null. ");
-                        // The RefundResult objects built on these error paths are not returned.
-                        // The caller gets only the error JSON.
-                        result = new RefundResult("99");
                         closeSerialPort();
                         ifBusy = false;
                         return RequestResult.createRespErrJson("REFUND_RESP", ERR_STATUS_PARAM);
@@ -865,7 +858,6 @@ namespace n5coredll
                     if (currReqByteArr == null || currReqByteArr.Length == 0)
                     {
                         Console.WriteLine("currReqByteArr is null. ");
-                        result = new RefundResult("99");
                         closeSerialPort();
                         ifBusy = false;
                         return RequestResult.createRespErrJson("REFUND_RESP", ERR_STATUS_PARAM);
@@ -877,7 +869,6 @@ namespace n5coredll
                 else
                 {
                     Console.WriteLine("serialPort no open. ");
-                    result = new RefundResult("99");
                     closeSerialPort();
                     ifBusy = false;
                     return RequestResult.createRespErrJson("REFUND_RESP", ERR_STATUS_OPENCOM);
@@ -1049,9 +1040,6 @@ namespace n5coredll
                 currReqByteArr = null;
                 currResultJsonStr = null;
 
-                // reqResult is declared but never assigned a value in this method.
-                RequestResult reqResult = null;
-
                 //add for 2.4.1
                 isGetACK = false;
 
@@ -1160,8 +1148,6 @@ namespace n5coredll
                 currReqByteArr = null;
                 currResultJsonStr = null;
 
-                RequestResult reqResult = null;
-
                 //add for 2.4.1
                 isGetACK = false;
 
@@ -1262,8 +1248,6 @@ namespace n5coredll
                 currReqByteArr = null;
                 currResultJsonStr = null;
 
-                RequestResult reqResult = null;
-
                 //add for 2.4.1
                 isGetACK = false;
 
@@ -1360,8 +1344,6 @@ namespace n5coredll
                 isReadyBack = false;
                 currReqByteArr = null;
                 currResultJsonStr = null;
-
-                RequestResult reqResult = null;
 
                 //add for 2.4.1
                 isGetACK = false;
@@ -1460,8 +1442,6 @@ namespace n5coredll
                 currReqByteArr = null;
                 currResultJsonStr = null;
 
-                RequestResult reqResult = null;
-
                 //add for 2.4.1
                 isGetACK = false;
 
@@ -1546,7 +1526,6 @@ namespace n5coredll
                 return RequestResult.createRespErrJson("RETRIEVAL_RESP", ERR_STATUS_BUSY);
             else {
                 ifBusy = true;
-                RetrievalResult result = null;
                 // Whitespace-only ids are rejected before the port is opened.
                 if (txnId == null
                     || "".Equals(txnId.Trim()))
@@ -1653,7 +1632,6 @@ namespace n5coredll
         {
                 // Internal retrieval used by sale, void and refund while they hold ifBusy. It
                 // never checks the busy flag and never closes the port.
-                RetrievalResult result = null;
                 if (txnId == null
                     || "".Equals(txnId.Trim()))
                 {
@@ -1865,8 +1843,6 @@ namespace n5coredll
                 isReadyBack = false;
                 currReqByteArr = null;
                 currResultJsonStr = null;
-
-                RequestResult reqResult = null;
 
                 //add for 2.4.1
                 isGetACK = false;
@@ -2669,7 +2645,6 @@ namespace n5coredll
             {
                 byte[] recvResult = new byte[recvCount];
                 serialPort1.Read(recvResult, 0, recvCount);
-                string mdRes = Encoding.Default.GetString(recvResult);
 
                 Array.Copy(recvResult, 0, msg, 0, recvCount);
             }

@@ -51,7 +51,6 @@ namespace n5coredll
 		/// were first added.
 		/// </summary>
 		private void Load(String filePath){
-			char[] bytesArr = new char[1024];
 			int limit;
 			int keyLen;
 			int valueStart;
