@@ -381,42 +381,6 @@ namespace n5coredll {
 		}
 
         /// <summary>
-        /// 获取先花后付交易流水号
-        /// </summary>
-        /// <returns></returns>
-		private static String getTxnId() {
-			// The id is a 17-digit local timestamp followed by 15 pseudo-random digits, 32
-			// characters in all.
-			StringBuilder txnIdSb = new StringBuilder();
-			DateTime now = DateTime.Now;
-			txnIdSb.Append(now.ToString("yyyyMMddHHmmssfff"));
-			Console.WriteLine("txnIdSb = " + txnIdSb.ToString());
-			int randomTime = 0;
-			// The seed is the first 8 digits of Ticks. At most 99,999,999 fits in an int, so
-			// int.Parse cannot overflow.
-			if ((now.Ticks.ToString()).Length > 8) {
-				Console.WriteLine("Ticks.Length > 8 = " + now.Ticks.ToString());
-				randomTime = int.Parse(now.Ticks.ToString().Substring(0, 8));
-			} else {
-				randomTime = int.Parse(now.Ticks.ToString());
-			}
-			// A seed of 0 or less makes the method return "", which callers treat as failure.
-			if (randomTime > 0) {
-				Random r = new Random(randomTime);
-				for (int i = 0; i < 15; i++) {
-					int rd = r.Next(10);
-					txnIdSb.Append(rd);
-				}
-				Console.WriteLine("txnIdSb.ToString = " + txnIdSb.ToString());
-				return txnIdSb.ToString();
-			} else {
-				Console.WriteLine("randomTime is error = " + randomTime);
-				return "";
-			}
-
-		}
-
-        /// <summary>
         /// 将服务型返回的JSON字符串解析为先花后付返回结果
         /// </summary>
         /// <param name="jsonMsg">先花后付请求返回的JSON字符</param>

@@ -475,7 +475,7 @@ namespace n5coredll
         }
 
 		/// <summary>
-		/// Same format as in InstllResult: a 17-digit timestamp plus 15 seeded digits.
+		/// A 17-digit timestamp plus 15 seeded digits.
 		/// </summary>
 		private static String getTxnId() {
 			StringBuilder txnIdSb = new StringBuilder();

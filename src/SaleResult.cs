@@ -73,11 +73,6 @@ namespace n5coredll
 		private static string TC = "TC";
 		private static string APP = "APP";
 		private static string ACQUIRER = "ACQUIRER";
-		/// <summary>
-		/// Never assigned or read in this class.
-		/// </summary>
-		private static string curTxnId;
-		
 		private void setEcrRefTxnId(string pEcrRefTxnId) { this.ecrRefTxnId = pEcrRefTxnId; }
 		public string EcrRefTxnId { get { return ecrRefTxnId; } }
 		public string Status { get { return status; } }
@@ -189,44 +184,6 @@ namespace n5coredll
 				+ ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnId + "\",\"TOTAL_TXN_AMT\":"
 				+ totalAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"TOTAL_FOREIGN_AMT\":" + totalForeignAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 			return txn;
-		}
-		/// <summary>
-		/// Builds a 17-digit local timestamp followed by 15 pseudo-random digits, so the ID is 32
-		/// digits long. Two calls in the same millisecond produce the same prefix.
-		/// </summary>
-		private static string getTxnId() {
-			
-			System.Text.StringBuilder txnIdSb = new System.Text.StringBuilder();
-			System.DateTime DT= System.DateTime.Now;
-			txnIdSb.Append(DT.ToString("yyyyMMddHHmmssfff"));
-			System.Console.WriteLine("txnIdSb = " + txnIdSb.ToString());
-			int randomTime = 0;
-			// Current tick counts have 18 digits, so the first 8 digits fit in an Int32 seed.
-			// Those leading digits change only about every 1e10 ticks (roughly 17 minutes), so
-			// calls in that window share a seed and produce the same random tail.
-			if (DT.Ticks.ToString().Length > 8) {
-
-				System.Console.WriteLine("Ticks.Length > 8 = " + DT.Ticks.ToString());
-				randomTime = Int32.Parse(DT.Ticks.ToString().Substring(0, 8));
-
-			} else {
-				randomTime = Int32.Parse(DT.Ticks.ToString());
-			}
-			// Returns an empty string when the seed is not positive. Callers must treat "" as a
-			// failure.
-			if (randomTime > 0) {
-				System.Random rand = new System.Random(randomTime);
-				for (int i = 0; i < 15; i++)
-				{
-					int val = rand.Next(10);
-					txnIdSb.Append(val);
-				}
-				System.Console.WriteLine("txnIdSb.ToString = " + txnIdSb.ToString());
-				return txnIdSb.ToString();
-			} else {
-				System.Console.WriteLine("randomTime is error = " + randomTime);
-				return "";
-			}
 		}
 		public SaleResult(){
 		}
