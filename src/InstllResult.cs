@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace n5coredll {
 	/// <summary>
@@ -357,27 +356,11 @@ namespace n5coredll {
 			// The TENDER field is left out entirely when tender is null or empty, rather than sent
 			// as an empty string.
 			if (tender == null || tender.Equals(string.Empty))
-				jsonMsg = "{\"EVENT_NAME\":\"INSTL\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + jsonEscape(thisTxnId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
+				jsonMsg = "{\"EVENT_NAME\":\"INSTL\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + RefundResult.jsonEscape(thisTxnId) + "\",\"QRC_VALUE\":\"" + RefundResult.jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 			else
-				jsonMsg = "{\"EVENT_NAME\":\"INSTL\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TENDER\":\"" + jsonEscape(tender) + "\",\"TXN_ID\":\"" + jsonEscape(thisTxnId) + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
+				jsonMsg = "{\"EVENT_NAME\":\"INSTL\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TENDER\":\"" + RefundResult.jsonEscape(tender) + "\",\"TXN_ID\":\"" + RefundResult.jsonEscape(thisTxnId) + "\",\"QRC_VALUE\":\"" + RefundResult.jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 			curTxnId = thisTxnId;
 			return jsonMsg;
-		}
-
-		private static String jsonEscape(String s) {
-			if (s == null) return s;
-			StringBuilder sb = new StringBuilder(s.Length);
-			foreach (char ch in s) {
-				switch (ch) {
-					case '"': sb.Append("\\\""); break;
-					case '\\': sb.Append("\\\\"); break;
-					default:
-						if (ch < 0x20) sb.Append("\\u").Append(((int)ch).ToString("x4"));
-						else sb.Append(ch);
-						break;
-				}
-			}
-			return sb.ToString();
 		}
 
         /// <summary>
