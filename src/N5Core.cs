@@ -2407,7 +2407,7 @@ namespace n5coredll
                                     };
                             int msgLen = 0;
 
-                            string lenStr = ObjectUtil.bcd2Str(lenArray);
+                            string lenStr = Util.bcd2Str(lenArray);
                             Console.WriteLine("Length string is [" + lenStr + "]");
                             try
                             {
@@ -2456,7 +2456,7 @@ namespace n5coredll
                             byte lrc = ObjectUtil.lrc(msgBuf);
                             if (lrc == msgLRC)
                             {
-                                Console.WriteLine("Check LRC success! LRC is [" + ObjectUtil.desToHex(new byte[] { lrc }) + "]");
+                                Console.WriteLine("Check LRC success! LRC is [" + Util.desToHex(new byte[] { lrc }) + "]");
                                 // The ACK is sent before the reply is published, so the terminal
                                 // stops resending even if the caller has already given up.
                                 sendAck();
@@ -2470,7 +2470,7 @@ namespace n5coredll
                             }
                             else
                             {
-                                Console.WriteLine("Check LRC failed! LRC is [" + ObjectUtil.desToHex(new byte[] { lrc }) + "]");
+                                Console.WriteLine("Check LRC failed! LRC is [" + Util.desToHex(new byte[] { lrc }) + "]");
                                 sendNak();
                                 reset();
                                 return;

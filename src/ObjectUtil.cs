@@ -312,41 +312,5 @@ namespace n5coredll {
 			}
 			return lrc;
 		}
-
-		/**
-		 * BCD转换为字符串
-		 * 
-		 * @param bytes
-		 * @return
-		 */
-		public static string bcd2Str(byte[] bytes) {
-			Console.WriteLine("Execute bcd2Str!");
-			System.Text.StringBuilder temp = new System.Text.StringBuilder(); 
-			for (int i = 0; i < bytes.Length; i++) {
-				// Each byte gives two characters, high nibble first. For example 0x01 0x23 gives
-				// "0123". Nibbles above 9 come out as characters after '9'.
-				int h = ((bytes[i] & 0xff) >> 4) + '0';
-				temp.Append((char)h);
-				int l = (bytes[i] & 0x0f) + '0';
-				temp.Append((char)l);
-			}
-			return temp.ToString();
-		}
-
-		/**
-		 * 转为16进制
-		 * @param bytes
-		 * @return String
-		 */
-		public static string desToHex(byte[] bytes){
-			System.Text.StringBuilder sb = new System.Text.StringBuilder("");
-			for (int i=0; i<bytes.Length; i++){
-				// Two uppercase hex digits per byte. For example 0x0A 0xFF gives "0AFF". An empty
-				// array gives "".
-				string hex = string.Format("{0:X2}", bytes[i]);
-				sb.Append(hex);
-			}
-			return sb.ToString();
-		}
 	}
 }
