@@ -454,18 +454,18 @@ namespace n5coredll
                                         retrievalResultJson = retrievalResultJson
                                                 .Replace("RETRIEVAL_RESP","SALE_RESP");
 
-                                        String mTxnStatus = "10";// 交易失败
+                                        String txnStatus = "10";// 交易失败
 
                                         if (retrievalResult.TxnStatus == TxnStatus.Approved)
                                         {
 
-                                            mTxnStatus = "00";// 交易成功
+                                            txnStatus = "00";// 交易成功
 
                                         }
                                         else
                                         {
 
-                                            mTxnStatus = "10";// 交易失败
+                                            txnStatus = "10";// 交易失败
                                         }
 
                                         // This replaces only the exact text "STATUS":"00". An
@@ -474,7 +474,7 @@ namespace n5coredll
                                         // match.
                                         retrievalResultJson = retrievalResultJson.Replace(
                                                 "\"STATUS\":\"00\"", "\"STATUS\":\""
-                                                        + mTxnStatus + "\"");
+                                                        + txnStatus + "\"");
                              
                                     }
                                     
@@ -520,23 +520,23 @@ namespace n5coredll
                         retrievalResultJson_beforeTimeoutFail = retrievalResultJson_beforeTimeoutFail
                                 .Replace("RETRIEVAL_RESP","SALE_RESP");
 
-                        String mTxnStatus = "10";// 交易失败
+                        String txnStatus = "10";// 交易失败
 
                         if (retrievalResult_beforeTimeoutFail.TxnStatus == TxnStatus.Approved)
                         {
 
-                            mTxnStatus = "00";// 交易成功
+                            txnStatus = "00";// 交易成功
 
                         }
                         else
                         {
 
-                            mTxnStatus = "10";// 交易失败
+                            txnStatus = "10";// 交易失败
                         }
 
                         retrievalResultJson_beforeTimeoutFail = retrievalResultJson_beforeTimeoutFail.Replace(
                                 "\"STATUS\":\"00\"", "\"STATUS\":\""
-                                        + mTxnStatus + "\"");
+                                        + txnStatus + "\"");
 
                     }
 
@@ -670,8 +670,8 @@ namespace n5coredll
                 System.DateTime retrievalPreSecond = System.DateTime.Now;
                 while (!timeoutFlag)
                 {
-                    System.DateTime m_currTime = System.DateTime.Now;
-                    System.TimeSpan timeSpan = m_currTime - preSecond;
+                    System.DateTime currTime = System.DateTime.Now;
+                    System.TimeSpan timeSpan = currTime - preSecond;
 
                     if (timeSpan.TotalSeconds > second)
                         timeoutFlag = true;
@@ -702,7 +702,7 @@ namespace n5coredll
                         // requestInnerRetrieval reopens it, so each retrieval opens and closes the
                         // port.
                         closeSerialPort();
-                        System.TimeSpan intervalTime = m_currTime - retrievalPreSecond;
+                        System.TimeSpan intervalTime = currTime - retrievalPreSecond;
                         //12次查账
                         if (retrievalTimes >= 12)
                             timeoutFlag = true;//60秒 超时处理
@@ -728,7 +728,7 @@ namespace n5coredll
                                                 .Replace("RETRIEVAL_RESP",
                                                "VOID_RESP");
 
-                                        String mTxnStatus = "10";// 交易失败
+                                        String txnStatus = "10";// 交易失败
 
                                         // For a void, a Voided or Failed original counts as
                                         // success (00). Any other final state, including Approved,
@@ -737,18 +737,18 @@ namespace n5coredll
                                             retrievalResult.TxnStatus == TxnStatus.Failed)
                                         {
 
-                                            mTxnStatus = "00";// 交易成功
+                                            txnStatus = "00";// 交易成功
 
                                         }
                                         else
                                         {
 
-                                            mTxnStatus = "10";// 交易失败
+                                            txnStatus = "10";// 交易失败
                                         }
 
                                         retrievalResultJson = retrievalResultJson.Replace(
                                                 "\"STATUS\":\"00\"", "\"STATUS\":\""
-                                                        + mTxnStatus + "\"");
+                                                        + txnStatus + "\"");
 
                                     }
 
@@ -942,25 +942,25 @@ namespace n5coredll
                                                 .Replace("RETRIEVAL_RESP",
                                                 "REFUND_RESP");
 
-                                        String mTxnStatus = "10";// 交易失败
+                                        String txnStatus = "10";// 交易失败
 
                                         // Only an Approved refund maps to 00. Every other final
                                         // state maps to 10.
                                         if (retrievalResult.TxnStatus == TxnStatus.Approved)
                                         {
 
-                                            mTxnStatus = "00";// 交易成功
+                                            txnStatus = "00";// 交易成功
 
                                         }
                                         else
                                         {
 
-                                            mTxnStatus = "10";// 交易失败
+                                            txnStatus = "10";// 交易失败
                                         }
 
                                         retrievalResultJson = retrievalResultJson.Replace(
                                                 "\"STATUS\":\"00\"", "\"STATUS\":\""
-                                                        + mTxnStatus + "\"");
+                                                        + txnStatus + "\"");
 
                                     }
 
@@ -2591,9 +2591,9 @@ namespace n5coredll
             // produce more digits than the two BCD bytes can hold.
             string lenStr = (bodyLen.ToString()).PadLeft(4, '0');
 
-            // ConvertFrom is expected to pack "0123" into the two bytes 0x01 0x23. Only the first
+            // str2Bcd is expected to pack "0123" into the two bytes 0x01 0x23. Only the first
             // two bytes are used.
-            byte[] lenArr = ObjectUtil.ConvertFrom(lenStr);
+            byte[] lenArr = ObjectUtil.str2Bcd(lenStr);
 
             byte[] tempArr = new byte[bodyArr.Length + 1 + 2];
             tempArr[0] = 0x02;
@@ -2609,13 +2609,13 @@ namespace n5coredll
             Array.Copy(bodyArr, 0, temp, 2, bodyArr.Length);
             temp[temp.Length - 1] = 0x03;
 
-            byte lrcArr = ObjectUtil.lrc(temp);
+            byte lrc = ObjectUtil.lrc(temp);
 
             // Five extra bytes: STX, two length bytes, ETX and LRC.
             byte[] msg = new byte[bodyArr.Length + 5];
             Array.Copy(tempArr, 0, msg, 0, tempArr.Length);
             msg[msg.Length - 2] = 0x03;
-            msg[msg.Length - 1] = lrcArr;
+            msg[msg.Length - 1] = lrc;
 
             StringBuilder tempStr2 = new StringBuilder();
             for (int i = 0; i < msg.Length; i++)

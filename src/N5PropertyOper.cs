@@ -55,7 +55,7 @@ namespace n5coredll
 			int keyLen;
 			int valueStart;
 			char c;
-			String rtnStr = String.Empty;
+			String line = String.Empty;
 			bool hasSep;
 
 			// The reader is disposed in the finally block even when a line fails to parse.
@@ -64,9 +64,9 @@ namespace n5coredll
 
 			try {
 				while (reader.Peek()>=0) {
-					rtnStr = reader.ReadLine();
+					line = reader.ReadLine();
 
-					limit = rtnStr.Length;
+					limit = line.Length;
 					keyLen = 0;
 					valueStart = limit;
 					hasSep = false;
@@ -74,9 +74,9 @@ namespace n5coredll
 					precedingbackslash = false;
 					// A line starting with '#' is consumed whole as its key, so comment lines are
 					// kept as entries with an empty value.
-					if(rtnStr.StartsWith("#"))keyLen = rtnStr.Length;
+					if(line.StartsWith("#"))keyLen = line.Length;
 					while (keyLen < limit) {
-						c = rtnStr[keyLen];
+						c = line[keyLen];
 						//need check if escaped.
 						if ((c == '=' ||  c == ':') && !precedingbackslash) {
 							valueStart = keyLen + 1;
@@ -96,7 +96,7 @@ namespace n5coredll
 					// Skips whitespace before the value and at most one '=' or ':'. This lets "key
 					// = value" and "key value" both parse to the same key and value.
 					while (valueStart < limit) {
-						c = rtnStr[valueStart];
+						c = line[valueStart];
                         if (c != ' ' && c != '\t' &&  c != '\f') {
 							if (!hasSep && (c == '=' ||  c == ':')) {
 								hasSep = true;
@@ -107,8 +107,8 @@ namespace n5coredll
 						valueStart++;
 					}
 
-					String key = rtnStr.Substring(0, keyLen);
-					String value = rtnStr.Substring(valueStart, (limit - valueStart));
+					String key = line.Substring(0, keyLen);
+					String value = line.Substring(valueStart, (limit - valueStart));
 					// Blank lines get the key "#". Repeated comment or blank keys get one more '#'
 					// each, because Hashtable.Add throws on a duplicate key.
 					if(key=="")key+="#";

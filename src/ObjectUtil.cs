@@ -278,7 +278,7 @@ namespace n5coredll {
 		 * @param strTemp
 		 * @return byte[]
 		 */
-		public static byte[] ConvertFrom(string strTemp) {
+		public static byte[] str2Bcd(string strTemp) {
 			try {
 				// Odd-length input gets a leading '0' so that digits pair into bytes. For example
 				// "123" becomes "0123", which gives 0x01 0x23.

@@ -420,17 +420,17 @@ namespace n5coredll
         /// <returns></returns>
 		public static String toJsonForRefund(decimal txnAmt,PaymentApp appId,String qrcValue){
 			// A fresh id is generated per call. An empty id stops the request and returns null.
-			String txnIdSb = getTxnId();
-			if(txnIdSb == null || "".Equals(txnIdSb)){
+			String txnId = getTxnId();
+			if(txnId == null || "".Equals(txnId)){
 				Console.WriteLine("getTxnId is null ");
 				return null;
 			}
 			// The generated id holds only digits, so it is inserted without escaping. The amount
 			// is unquoted and written with the invariant culture.
-			String jsonMsg = "{\"EVENT_NAME\":\"REFUND\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnIdSb + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
+			String jsonMsg = "{\"EVENT_NAME\":\"REFUND\",\"PAYMENT_APP_ID\":\"" + ObjectUtil.getPaymentAppValue(appId) + "\",\"TXN_ID\":\"" + txnId + "\",\"QRC_VALUE\":\"" + jsonEscape(qrcValue) + "\",\"TXN_AMT\":" + txnAmt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 			// Stored only after the message is built, so a failed call leaves the previous id in
 			// place.
-			curTxnId = txnIdSb;
+			curTxnId = txnId;
 			return jsonMsg;
 		}
 
