@@ -400,7 +400,7 @@ namespace n5coredll {
 				if (TXN_AMT.Equals(key)) {
 					// An empty amount is stored as 0.00 instead of failing the parse.
 					if(value==null || "".Equals(value)){
-						retMsg.setTxnAmt(decimal.Parse("0.00",System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture));
+						retMsg.setTxnAmt(0.00m);
 					}else{
 						// decimal.Parse uses the invariant culture, so the decimal separator is a
 						// dot.

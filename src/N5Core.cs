@@ -288,8 +288,8 @@ namespace n5coredll
 
                // CompareTo(0) < 1 rejects zero and negative amounts. The tip may be zero but not
                // negative.
-               if (txnAmt.CompareTo(decimal.Parse("0")) < 1
-                   || tipAmt.CompareTo(decimal.Parse("0")) < 0)
+               if (txnAmt.CompareTo(decimal.Zero) < 1
+                   || tipAmt.CompareTo(decimal.Zero) < 0)
                {
                    Console.WriteLine("dtxnAmt or dtipAmt parameter error");
                    closeSerialPort();
@@ -459,7 +459,7 @@ namespace n5coredll
                                         if (retrievalResult.TxnStatus == TxnStatus.Approved)
                                         {
 
-                                            txnStatus = "00";// 交易成功
+                                            txnStatus = STATUS_SUCC;// 交易成功
 
                                         }
                                         else
@@ -525,7 +525,7 @@ namespace n5coredll
                         if (retrievalResult_beforeTimeoutFail.TxnStatus == TxnStatus.Approved)
                         {
 
-                            txnStatus = "00";// 交易成功
+                            txnStatus = STATUS_SUCC;// 交易成功
 
                         }
                         else
@@ -737,7 +737,7 @@ namespace n5coredll
                                             retrievalResult.TxnStatus == TxnStatus.Failed)
                                         {
 
-                                            txnStatus = "00";// 交易成功
+                                            txnStatus = STATUS_SUCC;// 交易成功
 
                                         }
                                         else
@@ -817,7 +817,7 @@ namespace n5coredll
                ifBusy = true;
 
                // Zero and negative refund amounts are rejected. There is no tip.
-               if (txnAmt.CompareTo(decimal.Parse("0")) < 1)
+               if (txnAmt.CompareTo(decimal.Zero) < 1)
                {
                    Console.WriteLine("parameter error");
                    closeSerialPort();
@@ -949,7 +949,7 @@ namespace n5coredll
                                         if (retrievalResult.TxnStatus == TxnStatus.Approved)
                                         {
 
-                                            txnStatus = "00";// 交易成功
+                                            txnStatus = STATUS_SUCC;// 交易成功
 
                                         }
                                         else

@@ -550,7 +550,7 @@ namespace n5coredll
 				if (TXN_AMT.Equals(key)) {
 					// A missing amount value becomes 0.00.
 					if(value==null || "".Equals(value)){
-						retMsg.setTxnAmt(decimal.Parse("0.00",System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture));
+						retMsg.setTxnAmt(0.00m);
 					}else{
 						// Parsed with the invariant culture's number format.
 						retMsg.setTxnAmt(decimal.Parse(value,System.Globalization.CultureInfo.InvariantCulture));

@@ -439,7 +439,7 @@ namespace n5coredll
                     // "\"TXN_AMT\":\"\"", which is read as 0.00.
                     if (null== val || "".Equals(val))
                     {
-                        retResult.setTxnAmt(Decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
+                        retResult.setTxnAmt(0.00m);
                     }
                     else
                     {
@@ -456,7 +456,7 @@ namespace n5coredll
                     // contents in C#, so this matches the Equals test used for TXN_AMT.
                     if ( null== val || ""==val)
                     {
-                        retResult.setTipAmt(Decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
+                        retResult.setTipAmt(0.00m);
                     }
                     else
                     {

@@ -239,7 +239,7 @@ namespace n5coredll
 						// An empty amount is read as 0.00 instead of throwing.
 						if (value == null || "".Equals(value))
 						{
-							saleResult.setTxnAmt(decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
+							saleResult.setTxnAmt(0.00m);
 						}
 						else
 						{
@@ -252,7 +252,7 @@ namespace n5coredll
 					{
 						if (value == null || "".Equals(value))
 						{
-							saleResult.setTipAmt(decimal.Parse("0.00", System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture));
+							saleResult.setTipAmt(0.00m);
 						}
 						else
 						{
